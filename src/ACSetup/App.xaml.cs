@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace ACSetup
+{
+    public partial class App : Application { }
+}
