@@ -41,7 +41,7 @@ namespace ACSetup
             return await CheckOptions();
         }
 
-        public async Task<bool> SendAsync(Byte[] buffer, IProgress<double> progress)
+        public async Task<bool> SendAsync(Byte[] buffer, IProgress<double> progress = null)
         {
             bool ret = false;
 

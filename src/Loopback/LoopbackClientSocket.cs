@@ -49,7 +49,7 @@ namespace Loopback
             base.Close();
         }
 
-        public async Task<bool> SendAsync(byte[] buffer, IProgress<double> progress)
+        public async Task<bool> SendAsync(byte[] buffer, IProgress<double> progress = null)
         {
             bool ret = false;
 
