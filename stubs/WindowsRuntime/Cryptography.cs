@@ -73,10 +73,7 @@ namespace Windows.Security.Cryptography.Core
 
         public static SymmetricKeyAlgorithmProvider OpenAlgorithm(string algorithm)
         {
-            if (algorithm != SymmetricAlgorithmNames.AesCbcPkcs7)
-            {
-                throw new ArgumentException("Unsupported algorithm: " + algorithm, nameof(algorithm));
-            }
+            CryptographicEngine.RequireAlgorithm(algorithm, SymmetricAlgorithmNames.AesCbcPkcs7);
             return new SymmetricKeyAlgorithmProvider();
         }
 
@@ -94,10 +91,7 @@ namespace Windows.Security.Cryptography.Core
 
         public static AsymmetricKeyAlgorithmProvider OpenAlgorithm(string algorithm)
         {
-            if (algorithm != AsymmetricAlgorithmNames.RsaPkcs1)
-            {
-                throw new ArgumentException("Unsupported algorithm: " + algorithm, nameof(algorithm));
-            }
+            CryptographicEngine.RequireAlgorithm(algorithm, AsymmetricAlgorithmNames.RsaPkcs1);
             return new AsymmetricKeyAlgorithmProvider();
         }
 
@@ -124,10 +118,8 @@ namespace Windows.Security.Cryptography.Core
             }
 
             using (Aes aes = CreateAes(key, iv))
-            using (ICryptoTransform encryptor = aes.CreateEncryptor())
             {
-                byte[] input = data.ToArray();
-                return encryptor.TransformFinalBlock(input, 0, input.Length).AsBuffer();
+                return Transform(aes.CreateEncryptor(), data);
             }
         }
 
@@ -139,10 +131,16 @@ namespace Windows.Security.Cryptography.Core
             }
 
             using (Aes aes = CreateAes(key, iv))
-            using (ICryptoTransform decryptor = aes.CreateDecryptor())
             {
-                byte[] input = data.ToArray();
-                return decryptor.TransformFinalBlock(input, 0, input.Length).AsBuffer();
+                return Transform(aes.CreateDecryptor(), data);
+            }
+        }
+
+        internal static void RequireAlgorithm(string algorithm, string supported)
+        {
+            if (algorithm != supported)
+            {
+                throw new ArgumentException("Unsupported algorithm: " + algorithm, nameof(algorithm));
             }
         }
 
@@ -155,6 +153,15 @@ namespace Windows.Security.Cryptography.Core
             aes.IV = iv.ToArray();
             return aes;
         }
+
+        private static IBuffer Transform(ICryptoTransform transform, IBuffer data)
+        {
+            using (transform)
+            {
+                byte[] input = data.ToArray();
+                return transform.TransformFinalBlock(input, 0, input.Length).AsBuffer();
+            }
+        }
     }
 
     public sealed class HashAlgorithmProvider
@@ -165,10 +172,7 @@ namespace Windows.Security.Cryptography.Core
 
         public static HashAlgorithmProvider OpenAlgorithm(string algorithm)
         {
-            if (algorithm != HashAlgorithmNames.Sha512)
-            {
-                throw new ArgumentException("Unsupported algorithm: " + algorithm, nameof(algorithm));
-            }
+            CryptographicEngine.RequireAlgorithm(algorithm, HashAlgorithmNames.Sha512);
             return new HashAlgorithmProvider();
         }
 
