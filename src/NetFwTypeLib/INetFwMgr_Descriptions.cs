@@ -49,6 +49,8 @@ namespace NetFwTypeLib
     [TypeIdentifier]
     public interface INetFwAuthorizedApplications : IEnumerable
     {
+        void _VtblGap1_1();
+
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         [DispId(2)]
         void Add([MarshalAs(UnmanagedType.Interface)][In] INetFwAuthorizedApplication app);
@@ -95,6 +97,8 @@ namespace NetFwTypeLib
     [TypeIdentifier]
     public interface INetFwProfile
     {
+        void _VtblGap1_3();
+
         [DispId(3)]
         bool ExceptionsNotAllowed
         {
@@ -106,6 +110,8 @@ namespace NetFwTypeLib
             [param: In]
             set;
         }
+
+        void _VtblGap2_8();
 
         [DispId(10)]
         INetFwAuthorizedApplications AuthorizedApplications
