@@ -22,8 +22,9 @@ namespace ACSetup.Tests
             set.Set("String", "Installing \u00fc");
             set.Set("Nested", nested);
 
+            byte[] buffer = set.Serialize();
             BriveriaValueSet copy = new BriveriaValueSet();
-            copy.Deserialize(set.Serialize());
+            Assert.True(copy.Deserialize(buffer));
 
             Assert.Equal(9, copy.Count());
             Assert.True(copy.Get<bool>("Bool"));
@@ -35,6 +36,7 @@ namespace ACSetup.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, copy.Get<byte[]>("Bytes"));
             Assert.Equal("Installing \u00fc", copy.Get<string>("String"));
             Assert.Equal("RLS", copy.Get<BriveriaValueSet>("Nested").Get<string>("Name"));
+            Assert.False(new BriveriaValueSet().Deserialize(buffer[..^1]));
         }
 
         [Fact]
@@ -48,6 +50,8 @@ namespace ACSetup.Tests
             Assert.Throws<InvalidKeyException>(() => set.Set("Progress", 0.5f));
             Assert.Throws<ArgumentOutOfRangeException>(() => set.Set(new string('k', 256), 1));
             Assert.Throws<RecusiveDataException>(() => set.Set("Self", set));
+            set["Progress"] = 0.5f;
+            Assert.Throws<InvalidDataTypeException>(() => set.Serialize());
         }
     }
 }

@@ -255,7 +255,10 @@ namespace GamingCenter.SDK
                 {
                     using (BinaryWriter writer = new BinaryWriter(stream))
                     {
-                        this.Serialize(writer);
+                        if (!this.Serialize(writer))
+                        {
+                            throw new InvalidDataTypeException("Unsupported data type");
+                        }
                         writer.Flush();
                         retData = stream.ToArray();
                     }
@@ -267,7 +270,7 @@ namespace GamingCenter.SDK
 
         public bool Deserialize(BinaryReader reader, int size)
         {
-            bool retResult = true;
+            bool retResult = false;
 
             try
             {
@@ -282,7 +285,10 @@ namespace GamingCenter.SDK
 
                     // value
                     object value = this.DeserializeValue(reader);
-                    _valueSet[key] = value;
+                    lock (_valueSet)
+                    {
+                        _valueSet[key] = value;
+                    }
                 }
 
                 retResult = true;
@@ -439,7 +445,10 @@ namespace GamingCenter.SDK
                     break;
                 case DataType.AEFValueSet:
                     value = new BriveriaValueSet();
-                    ((BriveriaValueSet)value).Deserialize(reader, length);
+                    if (!((BriveriaValueSet)value).Deserialize(reader, length))
+                    {
+                        throw new InvalidDataException("Invalid nested value set");
+                    }
                     break;
                 case DataType.BinaryArray:
                     value = reader.ReadBytes(length);
