@@ -26,10 +26,10 @@ namespace Loopback
 
             if (!String.IsNullOrEmpty(_hostname) && !string.IsNullOrEmpty(_port))
             {
+                var client = new StreamSocket();
+                CancellationTokenSource cancellationToken = new CancellationTokenSource();
                 try
                 {
-                    var client = new StreamSocket();
-                    CancellationTokenSource cancellationToken = new CancellationTokenSource();
                     cancellationToken.CancelAfter(ConnectTimeout);
 
                     await client.ConnectAsync(new HostName(_hostname), _port).AsTask(cancellationToken.Token).ConfigureAwait(false);
@@ -39,6 +39,12 @@ namespace Loopback
                 }
                 catch (Exception)
                 { }
+
+                cancellationToken.Dispose();
+                if (!ret)
+                {
+                    client.Dispose();
+                }
             }
 
             return ret;
