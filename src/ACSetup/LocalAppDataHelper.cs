@@ -52,6 +52,7 @@ namespace ACSetup
                         CoTaskMemFree(pathPtr);
                         return path;
                     }
+                    CoTaskMemFree(pathPtr);
                 }
                 finally
                 {

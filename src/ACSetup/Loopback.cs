@@ -103,6 +103,10 @@ namespace ACSetup
                                 found = true;
                             }
                         }
+                        else
+                        {
+                            found = true;
+                        }
                     }
                 }
 
@@ -280,6 +284,7 @@ namespace ACSetup
 
                 if (proc.WaitForExit(5 * 1000))
                 {
+                    proc.Dispose();
                     proc = System.Diagnostics.Process.Start(
                         new System.Diagnostics.ProcessStartInfo
                         {
@@ -293,6 +298,7 @@ namespace ACSetup
                     );
                     proc.WaitForExit(5 * 1000);
                 }
+                proc.Dispose();
             }
             catch (Exception e)
             {

@@ -127,11 +127,11 @@ namespace ACSetup
                 uint blockSize = (uint)PacketBlockSize;
                 using (var received = new System.IO.MemoryStream())
                 {
-                    byte[] block = new byte[dataLength < blockSize ? dataLength : blockSize];
                     uint remaining = dataLength;
                     while (remaining > 0)
                     {
                         uint readSize = remaining < blockSize ? remaining : blockSize;
+                        byte[] block = new byte[readSize];
                         await ReadAsync(block, readSize).ConfigureAwait(false);
                         received.Write(block, 0, (int)readSize);
                         remaining -= readSize;
@@ -146,7 +146,7 @@ namespace ACSetup
             }
             catch (Exception e)
             {
-
+                buffer = null;
             }
 
             _readSemaphoreSlim.Release();

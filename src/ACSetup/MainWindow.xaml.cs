@@ -99,9 +99,9 @@ namespace ACSetup
             if (args.Length >= 2 && args[1] == "/LocalInstall")
             {
                 _isCommandMode = true;
-                _version = args[2];
+                _version = args.Length >= 3 ? args[2] : string.Empty;
                 _logger.DebugLog(_sender, "_version: " + _version, LogType.Verbose);
-                if (!string.IsNullOrEmpty(args[3]))
+                if (args.Length >= 4 && !string.IsNullOrEmpty(args[3]))
                 {
                     Int32.TryParse(args[3], out _featureSet);
                     _logger.DebugLog(_sender, "_featureSet: " + _featureSet.ToString(), LogType.Verbose);
@@ -260,8 +260,12 @@ namespace ACSetup
                     _logger.DebugLog(_sender, "UWP Connect success.", LogType.Verbose);
                     if (await newSocket.ServerCheckOptions())
                     {
-                        _UWPSocket = newSocket;
+                        Interlocked.Exchange(ref _UWPSocket, newSocket)?.Close();
                         StartReceiveTask();
+                    }
+                    else
+                    {
+                        newSocket.Close();
                     }
                 }
                 else
@@ -284,33 +288,34 @@ namespace ACSetup
         private void StartReceiveTask()
         {
             _logger.DebugLog(_sender, "StartReceiveTask", LogType.Verbose);
-            Task.Run(() => { return StartReceiveInternal(); });
+            LoopbackServerSocket socket = _UWPSocket;
+            Task.Run(() => { return StartReceiveInternal(socket); });
             _logger.DebugLog(_sender, "StartReceiveTask end", LogType.Verbose);
         }
 
         /// <summary>
         ///   get data from socket
         /// </summary>
-        private async Task StartReceiveInternal()
+        private async Task StartReceiveInternal(LoopbackServerSocket socket)
         {
             _logger.DebugLog(_sender, "StartReceiveInternal", LogType.Verbose);
             try
             {
                 while (true)
                 {
-                    if (_UWPSocket == null)
+                    if (socket == null)
                     {
                         break;
                     }
                     else
                     {
-                        var rawBuffer = await _UWPSocket.ReceiveAsync().ConfigureAwait(false);
+                        var rawBuffer = await socket.ReceiveAsync().ConfigureAwait(false);
 
                         if (rawBuffer == null)
                         {
                             _logger.DebugLog(_sender, "rawBuffer == null", LogType.Error);
-                            _UWPSocket.Close();
-                            _UWPSocket = null;
+                            socket.Close();
+                            Interlocked.CompareExchange(ref _UWPSocket, null, socket);
                             if (_hbCount > 10)
                             {
                                 _logger.DebugLog(_sender, "HeartBeat error", LogType.Error);
@@ -331,7 +336,10 @@ namespace ACSetup
             }
             catch (Exception ex)
             {
-                Close();
+                this.Dispatcher.Invoke(() =>
+                {
+                    Close();
+                });
                 _logger.DebugLog(_sender, "ex.Message: " + ex.Message, LogType.Verbose);
             }
             _logger.DebugLog(_sender, "StartReceiveInternal end", LogType.Verbose);
@@ -565,6 +573,7 @@ namespace ACSetup
                             _logger.DebugLog(_sender, "StartRLSReceiveInternal rawBuffer == null", LogType.Verbose);
                             _rlsSocket.Close();
                             _rlsSocket = null;
+                            _isRLSConnected = false;
                             if(_rlsStatus != "Restart" && _rlsStatus != "Complete" && _rlsStatus != "Error")
                             {
                                 _logger.DebugLog(_sender, "Disconnect before finish", LogType.Verbose);
@@ -585,7 +594,10 @@ namespace ACSetup
             }
             catch (Exception ex)
             {
-                Close();
+                this.Dispatcher.Invoke(() =>
+                {
+                    Close();
+                });
                 _logger.DebugLog(_sender, "ex.Message: " + ex.Message, LogType.Verbose);
             }
             _logger.DebugLog(_sender, "StartRLSReceiveInternal end", LogType.Verbose);
@@ -633,6 +645,7 @@ namespace ACSetup
             catch (Exception ex)
             {
                 _logger.DebugLog(_sender, "WriteCommand2RLS error: " + ex.Message, LogType.Error);
+                return false;
             }
             _logger.DebugLog(_sender, "WriteCommand2RLS end", LogType.Verbose);
             return true;
@@ -1282,7 +1295,7 @@ namespace ACSetup
                                     _logger.DebugLog("ACSetup ErrorReporter copy file", "ex2: " + ex2.Message, LogType.Debug);
                                 }
                                 var ErrorReporterPath = Path.Combine(acflPath, "ErrorReporter", @"ErrorReporter.exe");
-                                if (!string.IsNullOrEmpty(ErrorReporterPath))
+                                if (IsBRIVERIASignature(ErrorReporterPath))
                                 {
                                     var CLSID_ACCrashDC = "{800400DA-EB94-4DC7-84C7-303BED0DFE7F}";
                                     var RLS_PUBLIC_KEY = "0602000000A40000525341310004000001000100D97335983B9C6FFE8B1E4E2899CA19812CBCB0B8B213A29AE928C90C73BCF9B943396AB1F8C4A8E83AE7DD3E0EFDAF936A1D8E16D50532437DE1286C7399A3A6A5F136B5BEC3790A04DE2641DDE2C7EEAB17D97C4561EAE7D2F3CA44B40765D500EE69F0A2A1DFDFD2CF5395FC05828A015E646FDB5A9DC520F7DD022FA97FBB";
@@ -1327,7 +1340,7 @@ namespace ACSetup
                                 }
                                 else
                                 {
-                                    _logger.DebugLog(_sender, "ErrorReporter.exe IsNullOrEmpty", LogType.Error);
+                                    _logger.DebugLog(_sender, "ErrorReporter.exe signature check fail", LogType.Error);
                                 }
                             }
                         }
@@ -1450,23 +1463,27 @@ namespace ACSetup
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                var firewallProcess = Process.Start(startInfo);
-                if (firewallProcess.WaitForExit(5000))
+                using (var firewallProcess = Process.Start(startInfo))
                 {
-                    var str = firewallProcess.StandardOutput.ReadToEnd();
-                    _logger.DebugLog(_sender, "str: " + str, LogType.Debug);
-                    string serviceStatus = "Running";
-                    for (int i = 0; i < 40; i++)
+                    if (firewallProcess.WaitForExit(5000))
                     {
-                        await Task.Delay(50);
-                        ServiceController service = new ServiceController("mpssvc");
-                        if (service.Status != ServiceControllerStatus.Running)
+                        var str = firewallProcess.StandardOutput.ReadToEnd();
+                        _logger.DebugLog(_sender, "str: " + str, LogType.Debug);
+                        string serviceStatus = "Running";
+                        for (int i = 0; i < 40; i++)
                         {
-                            serviceStatus = service.Status.ToString();
-                            break;
+                            await Task.Delay(50);
+                            using (ServiceController service = new ServiceController("mpssvc"))
+                            {
+                                if (service.Status != ServiceControllerStatus.Running)
+                                {
+                                    serviceStatus = service.Status.ToString();
+                                    break;
+                                }
+                            }
                         }
+                        _logger.DebugLog(_sender, "mpssvc Service status: " + serviceStatus, LogType.Debug);
                     }
-                    _logger.DebugLog(_sender, "mpssvc Service status: " + serviceStatus, LogType.Debug);
                 }
                 #endregion
             }
@@ -2166,10 +2183,18 @@ namespace ACSetup
         public struct PROCESS_MITIGATION_REDIRECTION_TRUST_POLICY
         {
             public uint Flags;
-            [MarshalAs(UnmanagedType.Bool)]
-            public bool EnforceRedirectionTrust;
-            [MarshalAs(UnmanagedType.Bool)]
-            public bool AuditRedirectionTrust;
+
+            public bool EnforceRedirectionTrust
+            {
+                get { return (Flags & 0x1) != 0; }
+                set { Flags = value ? Flags | 0x1 : Flags & ~0x1u; }
+            }
+
+            public bool AuditRedirectionTrust
+            {
+                get { return (Flags & 0x2) != 0; }
+                set { Flags = value ? Flags | 0x2 : Flags & ~0x2u; }
+            }
         }
 
         public static string GetRealPath(string path)

@@ -28,6 +28,7 @@ namespace ACSetup.Tests
                 command.Set("FeatureSet", 3);
                 command.Set("ErrorCode", 501L);
                 command.Set("Detail", detail);
+                command.Set("Log", new byte[1536 * 1024]);
                 Assert.True(await client.SendAsync(command.Serialize()));
                 Assert.Equal(command.Serialize(), await LoopbackServer.Within(accepted.Socket.ReceiveAsync()));
 
