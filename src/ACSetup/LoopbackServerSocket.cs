@@ -61,8 +61,8 @@ namespace ACSetup
                 bufferLength = internalBuffer.Length;
             }
 
-            var header = new global::Loopback.LoopbackClientHeader((Byte)250, 
-                (Byte)1, bufferLength);
+            var header = new global::Loopback.LoopbackClientHeader(HEADER_SIGNATURE, 
+                HEADER_VERSION, bufferLength);
 
             await _writeSemaphoreSlim.WaitAsync().ConfigureAwait(false);
             try
@@ -81,7 +81,7 @@ namespace ACSetup
                         sentBytes += sendSize;
                         if (progress != null)
                         {
-                            double ratio = (double)sentBytes / (double)bufferLength;
+                            double ratio = (double)sentBytes / bufferLength;
                             progress.Report(Math.Round(ratio, 4));
                         }
                     }
@@ -104,26 +104,26 @@ namespace ACSetup
             await _readSemaphoreSlim.WaitAsync().ConfigureAwait(false);
             try
             {
-                byte[] eightByteBuf = new byte[8];
+                byte[] header = new byte[8];
 
-                await ReadAsync(eightByteBuf, 8).ConfigureAwait(false);
-                if (eightByteBuf[0] != 250)
+                await ReadAsync(header, 8).ConfigureAwait(false);
+                if (header[0] != HEADER_SIGNATURE)
                 {
                     throw new global::Loopback.InvalidProtocolException("Invalid signature");
                 }
 
-                if (eightByteBuf[1] != 1)
+                if (header[1] != HEADER_VERSION)
                 {
                     throw new global::Loopback.InvalidProtocolException("Invalid version");
                 }
-                while (eightByteBuf[2] == 172)
+                while (header[2] == HEADER_ECHO)
                 {
                     // drop ping;
-                    System.Array.Clear(eightByteBuf, 0, 8);
-                    await ReadAsync(eightByteBuf, 8).ConfigureAwait(false);
+                    System.Array.Clear(header, 0, 8);
+                    await ReadAsync(header, 8).ConfigureAwait(false);
                 }
 
-                UInt32 dataLength = BitConverter.ToUInt32(eightByteBuf, 4);
+                UInt32 dataLength = BitConverter.ToUInt32(header, 4);
                 uint blockSize = (uint)PacketBlockSize;
                 using (var received = new System.IO.MemoryStream())
                 {

@@ -102,7 +102,7 @@ namespace Loopback
                 rh.AddRange(answer);
 
                 // Send challenge answer
-                await WriteAsync(rh.ToArray(), 0, (int)totalHeaderLength);
+                await WriteAsync(rh.ToArray(), 0, totalHeaderLength);
 
                 // Get status response
                 await ReadAsync(header, headerLength);
@@ -146,7 +146,7 @@ namespace Loopback
 
         byte[] GenerateChallengeAnswer(byte[] challenge, byte id)
         {
-            string feed = Encoding.ASCII.GetString(challenge, 0, (int)challenge.Length);
+            string feed = Encoding.ASCII.GetString(challenge, 0, challenge.Length);
             List<byte> bytes = new List<byte>(Encoding.ASCII.GetBytes(feed));
             
             // Insert id on challenge value

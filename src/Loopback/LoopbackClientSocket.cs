@@ -89,7 +89,7 @@ namespace Loopback
 
                         if (progress != null)
                         {
-                            double p = (double)sentBytes / (double)bufferLength;
+                            double p = (double)sentBytes / bufferLength;
                             progress.Report(Math.Round(p, 4));
                         }
                     }

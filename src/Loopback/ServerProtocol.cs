@@ -66,17 +66,17 @@ namespace Loopback
                 // Receive answer
                 await ReadAsync(header, headerLength);
 
-                Int16 id2 = 0;
+                Int16 answerLength = 0;
                 totalHeaderLength = BitConverter.ToInt16(header, 2);
-                id2 = BitConverter.ToInt16(header, 4);
+                answerLength = BitConverter.ToInt16(header, 4);
 
                 if (header[0] != 0x02 ||
                     header[1] != id[0] ||
-                    totalHeaderLength != (id2 + headerLength))
+                    totalHeaderLength != (answerLength + headerLength))
                     return false;
 
-                byte[] answer = new byte[id2];
-                await ReadAsync(answer, (uint)id2);
+                byte[] answer = new byte[answerLength];
+                await ReadAsync(answer, (uint)answerLength);
 
                 bool isValidateChallenge = IsValidChallengeValue(challengeFeed, id[0], answer);
 
