@@ -44,7 +44,6 @@ namespace Loopback.Security
             byte[] encodedData = new byte[0];
             int blockLength = 245;
             int offset = 0;
-            int bufferSize = 0;
             int encyptedBufferSize = 0;
             byte[] encryptedBlock;
 
@@ -61,7 +60,7 @@ namespace Loopback.Security
                 encryptedBlock = CryptographicEngine.Encrypt(_rsaKey, block.AsBuffer(), null).ToArray();
                 Array.Reverse(encryptedBlock);
 
-                Array.Resize<byte>(ref encodedData, encryptedBlock.Length + Convert.ToInt32(encyptedBufferSize));
+                Array.Resize<byte>(ref encodedData, encryptedBlock.Length + encyptedBufferSize);
                 Array.Copy(encryptedBlock, 0, encodedData, encyptedBufferSize, encryptedBlock.Length);
 
                 offset = offset + blockLength;
@@ -73,13 +72,11 @@ namespace Loopback.Security
 
         public bool GetAESKeyWithRSAEncryption(byte[] rsaPublicKey, out byte[] encryptedKey, out byte[] keyIV)
         {
-            {
-                ImportRSAPublicKey(rsaPublicKey);
+            ImportRSAPublicKey(rsaPublicKey);
 
-                encryptedKey = RSAEncrypt(_aesKeyBlob.ToArray());
-                keyIV = _aesIV.ToArray();
-                return true;
-            }
+            encryptedKey = RSAEncrypt(_aesKeyBlob.ToArray());
+            keyIV = _aesIV.ToArray();
+            return true;
         }
 
         public byte[] AESEncrypt(byte[] inputbuffer)
