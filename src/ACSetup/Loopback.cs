@@ -124,16 +124,16 @@ namespace ACSetup
             ShowLog("CheckUWPLoopback end");
         }
 
-        private bool CheckLoopback(IntPtr intPtr)
+        private bool CheckLoopback(IntPtr appContainerSid)
         {
             ShowLog("CheckLoopback");
 
             foreach (var app in _AppListConfig)
             {
-                ConvertSidToStringSid(app.Sid, out string str1);
-                ConvertSidToStringSid(intPtr, out string str2);
+                ConvertSidToStringSid(app.Sid, out string exemptSid);
+                ConvertSidToStringSid(appContainerSid, out string containerSid);
 
-                if (str1 == str2)
+                if (exemptSid == containerSid)
                 {
                     ShowLog("Find app in _AppListConfig");
                     return true;
@@ -150,7 +150,7 @@ namespace ACSetup
 
             var pACs = IntPtr.Zero;
             uint pdwCntACs = 0;
-            List<SID_AND_ATTRIBUTES> List = new List<SID_AND_ATTRIBUTES>();
+            List<SID_AND_ATTRIBUTES> sids = new List<SID_AND_ATTRIBUTES>();
 
             GCHandle INET_FIREWALL_APP_CONTAINER_Count = GCHandle.Alloc(pdwCntACs, GCHandleType.Pinned);
             GCHandle INET_FIREWALL_APP_CONTAINER_Entity = GCHandle.Alloc(pACs, GCHandleType.Pinned);
@@ -162,7 +162,7 @@ namespace ACSetup
             for (int i = 0; i < pdwCntACs; i++)
             {
                 SID_AND_ATTRIBUTES sid = (SID_AND_ATTRIBUTES)Marshal.PtrToStructure(pACs, typeof(SID_AND_ATTRIBUTES));
-                List.Add(sid);
+                sids.Add(sid);
 
                 pACs = new IntPtr((long)pACs + size);
             }
@@ -172,7 +172,7 @@ namespace ACSetup
 
             ShowLog("PI_NetworkIsolationGetAppContainerConfig end");
 
-            return List;
+            return sids;
         }
 
         private List<INET_FIREWALL_APP_CONTAINER> PI_NetworkIsolationEnumAppContainers()
@@ -181,12 +181,12 @@ namespace ACSetup
 
             IntPtr pACs = IntPtr.Zero;
             uint pdwCntPublicACs = 0;
-            List<INET_FIREWALL_APP_CONTAINER> List = new List<INET_FIREWALL_APP_CONTAINER>();
+            List<INET_FIREWALL_APP_CONTAINER> appContainers = new List<INET_FIREWALL_APP_CONTAINER>();
 
             GCHandle INET_FIREWALL_APP_CONTAINER_Count = GCHandle.Alloc(pdwCntPublicACs, GCHandleType.Pinned);
             GCHandle INET_FIREWALL_APP_CONTAINER_Entity = GCHandle.Alloc(pACs, GCHandleType.Pinned);
 
-            var ret = NetworkIsolationEnumAppContainers(2, out pdwCntPublicACs, out pACs);
+            var ret = NetworkIsolationEnumAppContainers((uint)NETISO_FLAG.NETISO_FLAG_MAX, out pdwCntPublicACs, out pACs);
             ShowLog("NetworkIsolationEnumAppContainers retval: " + ret);
             _pACs = pACs;
 
@@ -194,7 +194,7 @@ namespace ACSetup
             for (int i = 0; i < pdwCntPublicACs; i++)
             {
                 INET_FIREWALL_APP_CONTAINER ifac = (INET_FIREWALL_APP_CONTAINER)Marshal.PtrToStructure(pACs, typeof(INET_FIREWALL_APP_CONTAINER));
-                List.Add(ifac);
+                appContainers.Add(ifac);
 
                 pACs = new IntPtr((long)pACs + size);
             }
@@ -204,16 +204,16 @@ namespace ACSetup
 
             ShowLog("PI_NetworkIsolationEnumAppContainers end ");
 
-            return List;
+            return appContainers;
         }
 
-        private bool SetUWPLoopback(IntPtr intPtr)
+        private bool SetUWPLoopback(IntPtr appContainerSid)
         {
             ShowLog("SetUWPLoopback");
 
             SID_AND_ATTRIBUTES sid = new SID_AND_ATTRIBUTES();
             sid.Attributes = 0x0;
-            sid.Sid = intPtr;
+            sid.Sid = appContainerSid;
 
             _AppListConfig.Add(sid);
             if (NetworkIsolationSetAppContainerConfig((uint)_AppListConfig.Count, _AppListConfig.ToArray()) == 0)
@@ -253,9 +253,9 @@ namespace ACSetup
                     Directory.CreateDirectory(path);
                 }
 
-                using (StreamWriter t = new StreamWriter(Path.Combine(path, "ArmouryCrate.Win32Manager.txt"), true))
+                using (StreamWriter sw = new StreamWriter(Path.Combine(path, "ArmouryCrate.Win32Manager.txt"), true))
                 {
-                    t.WriteLine("[" + DateTime.Now.ToString() + " " + (System.Diagnostics.Process.GetCurrentProcess()).Id + "] " + message);
+                    sw.WriteLine("[" + DateTime.Now.ToString() + " " + System.Diagnostics.Process.GetCurrentProcess().Id + "] " + message);
                 }
             }
             catch (Exception e)
