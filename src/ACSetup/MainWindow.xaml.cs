@@ -114,8 +114,8 @@ namespace ACSetup
                 _logger.DebugLog(_sender, "/LocalUpdate", LogType.Information);
                 if (args.Length >= 4 && args[2] == "/Sid")
                 {
-                    _logger.DebugLog(_sender, "/Sid " + (string)args[3], LogType.Information);
-                    _sid = (string)args[3];
+                    _logger.DebugLog(_sender, "/Sid " + args[3], LogType.Information);
+                    _sid = args[3];
                 }
                 LocalUpdate();
             }
@@ -124,16 +124,16 @@ namespace ACSetup
                 _logger.DebugLog(_sender, "/BackgroundUpdate", LogType.Information);
                 if (args.Length >= 4 && args[2] == "/Sid")
                 {
-                    _logger.DebugLog(_sender, "/Sid " + (string)args[3], LogType.Information);
-                    _sid = (string)args[3];
+                    _logger.DebugLog(_sender, "/Sid " + args[3], LogType.Information);
+                    _sid = args[3];
                 }
                 _isBackgroundUpdate = true;
                 LocalUpdate();
             }
             else if (args.Length == 3 && args[1] == "/Sid")
             {
-                _logger.DebugLog(_sender, "/Sid " + (string)args[2], LogType.Information);
-                _sid = (string)args[2];
+                _logger.DebugLog(_sender, "/Sid " + args[2], LogType.Information);
+                _sid = args[2];
             }
         }
 
@@ -774,23 +774,23 @@ namespace ACSetup
                             {
                                 _logger.DebugLog(_sender, "Install Success", LogType.Debug);
 
-                                uint _productLine = 0;
-                                uint _subBrand = 0;
+                                uint productLine = 0;
+                                uint subBrand = 0;
                                 try
                                 {
-                                    if (!QueryDebugProductLine(out _productLine) || !QueryDebugSubBrand(out _subBrand))
+                                    if (!QueryDebugProductLine(out productLine) || !QueryDebugSubBrand(out subBrand))
                                     {
                                         _logger.DebugLog(_sender, "QueryProductInfo", LogType.Debug);
-                                        QueryProductInfo(out _productLine, out _subBrand);
+                                        QueryProductInfo(out productLine, out subBrand);
                                     }                                   
-                                    _logger.DebugLog(_sender, "ProcessRLSStreamPacket _productLine: " + _productLine, LogType.Verbose);
-                                    _logger.DebugLog(_sender, "ProcessRLSStreamPacket _subBrand: " + _subBrand, LogType.Verbose);
+                                    _logger.DebugLog(_sender, "ProcessRLSStreamPacket _productLine: " + productLine, LogType.Verbose);
+                                    _logger.DebugLog(_sender, "ProcessRLSStreamPacket _subBrand: " + subBrand, LogType.Verbose);
                                 }
                                 catch (Exception ex)
                                 {
                                     _logger.DebugLog(_sender, "Get Product Line ex: " + ex.Message, LogType.Error);
                                 }
-                                if ((_productLine == 1 || _productLine == 2) && (_subBrand == 1 || _subBrand == 2))
+                                if ((productLine == 1 || productLine == 2) && (subBrand == 1 || subBrand == 2))
                                 {
                                     bool isRestart = false;
                                     _logger.DebugLog(_sender, "Check restart", LogType.Verbose);
@@ -799,11 +799,9 @@ namespace ACSetup
                                         var parentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                                         _logger.DebugLog(_sender, "acsetupPath: " + parentDirectory, LogType.Verbose);
                                         _logger.DebugLog(_sender, "AsCheckAMDDriver", LogType.Debug);
+                                        if (IsBRIVERIASignature(Path.Combine(parentDirectory, "AsCheckAMDDriver.exe")) && startProcessAndWait(Path.Combine(parentDirectory, "AsCheckAMDDriver.exe"), "") == 1)
                                         {
-                                            if (IsBRIVERIASignature(Path.Combine(parentDirectory, "AsCheckAMDDriver.exe")) && startProcessAndWait(Path.Combine(parentDirectory, "AsCheckAMDDriver.exe"), "") == 1)
-                                            {
-                                                isRestart = true;
-                                            }                                                                                                                                        
+                                            isRestart = true;
                                         }
                                         _logger.DebugLog(_sender, "Check restart finish", LogType.Debug);
                                     }
@@ -1265,15 +1263,15 @@ namespace ACSetup
 
                                     try
                                     {
-                                        string ExecWow6432Node = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"BRIVERIA\ROG Live Service\");
-                                        if (Directory.Exists(ExecWow6432Node))
+                                        string rlsDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"BRIVERIA\ROG Live Service\");
+                                        if (Directory.Exists(rlsDataPath))
                                         {
                                             string dest = Path.Combine(destPath, "ROG Live Service");
                                             if (!Directory.Exists(dest))
                                             {
                                                 Directory.CreateDirectory(dest);
                                             }
-                                            CopyDirectory(ExecWow6432Node, dest, true);
+                                            CopyDirectory(rlsDataPath, dest, true);
                                         }
                                     }
                                     catch (Exception ex2)
@@ -1322,9 +1320,9 @@ namespace ACSetup
                                                         swEncrypt.Write(serverResponse.upload.url);
                                                     }
                                                     var encryptedStr = ByteArrayToString(msEncrypt.ToArray());
-                                                    var exitProcessProcess = startProcessAndWait(ErrorReporterPath,
+                                                    var reporterExitCode = startProcessAndWait(ErrorReporterPath,
                                                         CLSID_ACCrashDC + " " + encryptedKey + " " + encryptedIV + " " + encryptedStr);
-                                                    _logger.DebugLog("ACSetup ErrorReporter", "exitCode: " + exitProcessProcess, LogType.Debug);
+                                                    _logger.DebugLog("ACSetup ErrorReporter", "exitCode: " + reporterExitCode, LogType.Debug);
                                                 }
                                             }
                                         }
@@ -1467,8 +1465,8 @@ namespace ACSetup
                 {
                     if (firewallProcess.WaitForExit(5000))
                     {
-                        var str = firewallProcess.StandardOutput.ReadToEnd();
-                        _logger.DebugLog(_sender, "str: " + str, LogType.Debug);
+                        var output = firewallProcess.StandardOutput.ReadToEnd();
+                        _logger.DebugLog(_sender, "str: " + output, LogType.Debug);
                         string serviceStatus = "Running";
                         for (int i = 0; i < 40; i++)
                         {
@@ -1738,9 +1736,9 @@ namespace ACSetup
 
             try
             {
-                var oneManCorFeatureDir = Path.Combine(GetInstalledPackagePathByPfn(UWPPfn), "OnePackage");
+                var onePackageDir = Path.Combine(GetInstalledPackagePathByPfn(UWPPfn), "OnePackage");
                 var doc = new XmlDocument();
-                doc.Load(Path.Combine(oneManCorFeatureDir, "ExternalServiceVersionList.xml"));
+                doc.Load(Path.Combine(onePackageDir, "ExternalServiceVersionList.xml"));
                 XmlElement xe = null;
                 try
                 {
@@ -1918,12 +1916,12 @@ namespace ACSetup
                 }
                 else
                 {
-                    version = string.Format($"{pkg.Id.Version.Major}.{pkg.Id.Version.Minor}.{pkg.Id.Version.Build}.{pkg.Id.Version.Revision}");
+                    version = $"{pkg.Id.Version.Major}.{pkg.Id.Version.Minor}.{pkg.Id.Version.Build}.{pkg.Id.Version.Revision}";
                 }
             }
             else
             {
-                version = string.Format($"{pkg.Id.Version.Major}.{pkg.Id.Version.Minor}.{pkg.Id.Version.Build}.{pkg.Id.Version.Revision}");
+                version = $"{pkg.Id.Version.Major}.{pkg.Id.Version.Minor}.{pkg.Id.Version.Build}.{pkg.Id.Version.Revision}";
             }
 
             _logger?.DebugLog(_sender, pfn + "'s installed version is " + version, LogType.Information);
@@ -2207,16 +2205,16 @@ namespace ACSetup
                 { throw new Win32Exception(Marshal.GetLastWin32Error()); }
 
                 // GetFinalPathNameByHandle requires at least VISTA or Windows Server 2008
-                var str = new StringBuilder(1024);
+                var pathBuilder = new StringBuilder(1024);
 
-                if (GetFinalPathNameByHandle(handle, str, (uint)str.Capacity, VOLUME_NAME_DOS) == 0)// 0x0 == VOLUME_NAME_DOS
+                if (GetFinalPathNameByHandle(handle, pathBuilder, (uint)pathBuilder.Capacity, VOLUME_NAME_DOS) == 0)
                 { throw new Win32Exception(Marshal.GetLastWin32Error()); }
 
-                var s_path = str.ToString();
-                if (s_path.StartsWith("\\\\?\\"))
-                    return s_path.Substring(4);
+                var finalPath = pathBuilder.ToString();
+                if (finalPath.StartsWith("\\\\?\\"))
+                    return finalPath.Substring(4);
 
-                return s_path;
+                return finalPath;
             }
         }
 
